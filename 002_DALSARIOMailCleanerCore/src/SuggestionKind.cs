@@ -1,0 +1,11 @@
+namespace DALSARIO.MailCleaner.Core;
+
+public enum SuggestionKind
+{
+    KategorieRechnungen,
+    KategorieNewsletter,
+    KategorieNoreply,
+    Benachrichtigung,
+    Rechnung,
+    HaeufigerAbsender
+}
