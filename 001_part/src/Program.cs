@@ -40,6 +40,73 @@ sealed class Options
 internal class Program
 {
     /// <summary>
+    /// Befehl in args[0], der Rest sind Optionen: konten, aufnehmen, vorschau, ausfuehren.
+    /// </summary>
+    internal static async Task<int> Main(string[] args)
+    {
+        var command = args.Length > 0 ? args[0] : "";
+        if (command != "konten" && command != "aufnehmen" && command != "vorschau" && command != "ausfuehren")
+        {
+            Console.Error.WriteLine("Aufruf: konten | aufnehmen --outlook <adresse> | aufnehmen --graph <adresse> [--login <anmeldename>]");
+            Console.Error.WriteLine("       | vorschau [--regel <name>] | ausfuehren --regel <name> | ausfuehren --alle");
+            return 2;
+        }
+
+        var cancel = new CancellationTokenSource();
+        Console.CancelKeyPress += (sender, e) => { e.Cancel = true; cancel.Cancel(); };
+        try
+        {
+            var options = Options.Parse(args.Skip(1).ToArray());
+            var store = SettingsStore.Default();
+            var settings = store.Load();
+            if (command == "konten")
+                return await KontenListeAsync(settings);
+            if (command == "aufnehmen")
+                return AddAccount(settings, store, options);
+
+            using (var sources = new MailSources(() => settings))
+            {
+                var runner = new RuleRunner(sources.For, RunLog.Default());
+                var execute = command == "ausfuehren";
+                var rules = Rules(settings, options, allByDefault: !execute);
+                if (execute && rules.Count == 0)
+                {
+                    Console.Error.WriteLine("Ausführen braucht --regel <name> oder --alle.");
+                    return 2;
+                }
+                // Je Regel höchstens 10 Musterzeilen.
+                var previews = await ScanPreviewsAsync(rules, settings, runner, 10, cancel.Token);
+                if (!execute)
+                    return 0;
+
+                Console.WriteLine();
+                foreach (var preview in previews.Where(p => p.Count > 0))
+                {
+                    var result = await runner.ExecuteAsync(preview, null, cancel.Token);
+                    Console.WriteLine(result.Rule.Name + ": " + result.Moved + " verschoben, "
+                        + result.Failed.Count + " Fehler" + (result.Cancelled ? ", abgebrochen" : ""));
+                    foreach (var (mail, error) in result.Failed)
+                        Console.WriteLine("   Fehler: " + Shorten(mail.Subject, 50) + " – " + error);
+                    if (result.Cancelled)
+                        break;
+                }
+                return 0;
+            }
+        }
+        catch (Exception error) when (error is ArgumentException || error is MailSourceException
+                                      || error is System.IO.InvalidDataException)
+        {
+            Console.Error.WriteLine(error.Message);
+            return 1;
+        }
+        catch (OperationCanceledException)
+        {
+            Console.Error.WriteLine("Abgebrochen.");
+            return 1;
+        }
+    }
+
+    /// <summary>
     /// Zeigt, was eine Regeldatei an Konten hat, und aus dem lokalen Outlook,
     /// welche Postfächer es dort gibt.
     /// </summary>

@@ -53,7 +53,7 @@ public sealed class RuleRunner
 
         // The cutoff narrows the fetch; Matches then applies the full rule to each fetched message
         // with the same now.
-        var messages = await source.GetMessagesAsync(rule.Folder, RuleMatcher.Cutoff(rule, now), progress: progress, ct: ct);
+        var messages = await source.GetMessagesAsync(rule.Folder, RuleMatcher.Cutoff(rule, now), max: null, progress: progress, ct: ct);
         var matches = messages.Where(m => RuleMatcher.Matches(rule, m, now)).ToList();
         // TargetAccount is set only for cross-mailbox rules, so ExecuteAsync uses it to choose the
         // mailbox-to-mailbox move.
@@ -169,7 +169,7 @@ public sealed class SettingsStore
 
     /// <summary>Geteilter %APPDATA%\DALSARIO\MailCleaner\-Ordner.</summary>
     public static string DefaultFolder { get; } = System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DALSARIO", "MailCleaner");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "DALSARIO", "MailCleaner");
 
     public string Path { get; }
 

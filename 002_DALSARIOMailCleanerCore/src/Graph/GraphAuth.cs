@@ -46,7 +46,7 @@ public sealed class GraphAuth
     private async Task RegisterCacheAsync()
     {
         var folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "DALSARIO", "MailCleaner");
         // The cache helper needs the folder to exist before it writes the cache file.
         Directory.CreateDirectory(folder);
