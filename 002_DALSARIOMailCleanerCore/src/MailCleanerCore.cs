@@ -90,7 +90,7 @@ public sealed class MailSources : IDisposable
         var login = string.IsNullOrWhiteSpace(account.LoginUser) ? account.Address : account.LoginUser;
         // All Graph sources share the single HttpClient. They must not outlive Dispose, which
         // disposes it.
-        return new GraphMailSource(account.Address, ct => auth.GetTokenAsync(login, ct), _http);
+        return new GraphMailSource(account.Address, ct => auth.GetTokenAsync(login, ct), _http, graph.Endpoint);
     }
 
     /// <summary>Nach einer Einstellungsänderung: Quellen neu aufbauen.</summary>
@@ -271,6 +271,7 @@ public sealed class GraphSettings
 {
     public string? ClientId { get; set; }                  // App-Registrierung in Microsoft Entra
     public string Tenant { get; set; } = "organizations";
+    public string? Endpoint { get; set; }                  // Graph-Adresse; leer = Microsoft Graph (v1.0)
 }
 
 

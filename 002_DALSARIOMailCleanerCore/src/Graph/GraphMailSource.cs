@@ -22,13 +22,16 @@ public sealed class GraphMailSource : IMailSource
     private readonly bool _ownsHttp;
     private readonly Func<CancellationToken, Task<string>> _token;
     private readonly string _mailbox;
+    private readonly string _root;
 
     /// <summary>Zwischenspeicher für aufgelöste Ordner-Ids, Schlüssel: "Posteingang" bzw. "Haus/Rechnungen".</summary>
     private readonly Dictionary<string, string> _folderIds = new(StringComparer.OrdinalIgnoreCase);
 
-    public GraphMailSource(string mailbox, Func<CancellationToken, Task<string>> token, HttpClient? http = null)
+    /// <param name="root">Graph-Adresse statt <see cref="Root"/>; leer = Microsoft Graph.</param>
+    public GraphMailSource(string mailbox, Func<CancellationToken, Task<string>> token, HttpClient? http = null, string? root = null)
     {
         _mailbox = mailbox.Trim();
+        _root = string.IsNullOrWhiteSpace(root) ? Root : root.Trim().TrimEnd('/');
         _token = token;
         _ownsHttp = http == null;
         // A client passed in stays owned by the caller; only the self-created one is disposed in
@@ -41,7 +44,7 @@ public sealed class GraphMailSource : IMailSource
     /// <summary>
     /// The mailbox address is escaped because it becomes a path segment.
     /// </summary>
-    private string Base => Root + "/users/" + Uri.EscapeDataString(_mailbox);
+    private string Base => _root + "/users/" + Uri.EscapeDataString(_mailbox);
 
     // ---- Lesen ---------------------------------------------------------------
 
