@@ -63,8 +63,6 @@ public sealed class GraphTests
             source.BuildMessagesUrl("a/b", null, null));
         Assert.EndsWith("$top=40&$orderby=receivedDateTime desc&$filter=receivedDateTime le 2024-03-15T09:30:15Z",
             source.BuildMessagesUrl("IN", new DateTimeOffset(2024, 3, 15, 10, 30, 15, 900, TimeSpan.FromHours(1)), 40));
-        var local = new GraphMailSource("info@firma.de", _ => Task.FromResult("tok"), new HttpClient(), "http://127.0.0.1:5080/v1.0/");
-        Assert.StartsWith("http://127.0.0.1:5080/v1.0/users/info%40firma.de/mailFolders/IN/messages?", local.BuildMessagesUrl("IN", null, null));
     }
 
     [Fact]
@@ -126,7 +124,7 @@ public sealed class GraphTests
     }
 
     [Fact]
-    public void MailSources_OneSourceAnAccountAndGraphNeedsAClientId()
+    public void MailSources_OneSourceAnAccountGraphNeedsAClientIdAndTakesTheEndpoint()
     {
         var created = 0;
         using var sources = new MailSources(() => new MailCleanerSettings(), _ => { created++; return new MemorySource(); });
@@ -138,5 +136,10 @@ public sealed class GraphTests
         using var real = new MailSources(() => new MailCleanerSettings());
         var error = Assert.Throws<MailSourceException>(() => real.For(MailAccount.Create(AccountKind.Graph, "a@b.de")));
         Assert.Contains("Anwendungs-ID der App-Registrierung", error.Message);
+
+        var settings = new MailCleanerSettings { Graph = { ClientId = Guid.NewGuid().ToString(), Endpoint = "http://127.0.0.1:5080/v1.0/" } };
+        using var local = new MailSources(() => settings);
+        var graph = Assert.IsType<GraphMailSource>(local.For(MailAccount.Create(AccountKind.Graph, "a@b.de")));
+        Assert.StartsWith("http://127.0.0.1:5080/v1.0/users/a%40b.de/mailFolders/IN/messages?", graph.BuildMessagesUrl("IN", null, null));
     }
 }
