@@ -144,45 +144,54 @@ public sealed class OutlookMailSource : IMailSource, IDisposable
 
         var list = new List<MailItem>();
         const int chunk = 500;
-        while (!table.EndOfTable && (limit is null || list.Count < limit.Value))
+        bool complete;
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            // Fetches up to 500 rows per call, so a limit can stop the loop after the chunk that
-            // reaches it; the caller trims the list to the exact count.
-            object[,] rows = table.GetArray(chunk);
-            int n = rows.GetLowerBound(0);
-            int upper = rows.GetUpperBound(0);
-            int lower = rows.GetLowerBound(1);
-            for (int i = n; i <= upper; i++)
+            while (!table.EndOfTable && (limit is null || list.Count < limit.Value))
             {
-                // Rows without a received time are skipped; a year past 4000 is how the mail
-                // client marks an empty date, so such rows are dropped too.
-                if (rows[i, lower + 2] is not DateTime created || created.Year > 4000)
+                ct.ThrowIfCancellationRequested();
+                // Fetches up to 500 rows per call, so a limit can stop the loop after the chunk that
+                // reaches it; the caller trims the list to the exact count.
+                object[,] rows = table.GetArray(chunk);
+                int n = rows.GetLowerBound(0);
+                int upper = rows.GetUpperBound(0);
+                int lower = rows.GetLowerBound(1);
+                for (int i = n; i <= upper; i++)
                 {
-                    continue;
+                    // Rows without a received time are skipped; a year past 4000 is how the mail
+                    // client marks an empty date, so such rows are dropped too.
+                    if (rows[i, lower + 2] is not DateTime created || created.Year > 4000)
+                    {
+                        continue;
+                    }
+                    // Column indexes follow the Add order above: 0 EntryID, 1 Subject, 2 ReceivedTime,
+                    // 3 SenderName, 4 SenderEmailAddress, 5 UnRead, 6 SMTP property. Index 6 is read
+                    // only when that column was added.
+                    string? sender = smtp ? rows[i, lower + 6] as string : null;
+                    if (string.IsNullOrWhiteSpace(sender))
+                    {
+                        sender = (rows[i, lower + 4] as string) ?? "";
+                    }
+                    list.Add(new MailItem(
+                        (string)rows[i, lower],
+                        sender,
+                        (rows[i, lower + 3] as string) ?? "",
+                        (rows[i, lower + 1] as string) ?? "",
+                        new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Local)),
+                        rows[i, lower + 5] is bool unread && !unread));
                 }
-                // Column indexes follow the Add order above: 0 EntryID, 1 Subject, 2 ReceivedTime,
-                // 3 SenderName, 4 SenderEmailAddress, 5 UnRead, 6 SMTP property. Index 6 is read
-                // only when that column was added.
-                string? sender = smtp ? rows[i, lower + 6] as string : null;
-                if (string.IsNullOrWhiteSpace(sender))
-                {
-                    sender = (rows[i, lower + 4] as string) ?? "";
-                }
-                list.Add(new MailItem(
-                    (string)rows[i, lower],
-                    sender,
-                    (rows[i, lower + 3] as string) ?? "",
-                    (rows[i, lower + 1] as string) ?? "",
-                    new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Local)),
-                    rows[i, lower + 5] is bool unread && !unread));
+                progress?.Report(list.Count);
             }
-            progress?.Report(list.Count);
+            // Only a full read of the folder is cached; a partial read stopped by a limit would hand
+            // later callers a truncated list.
+            complete = table.EndOfTable;
         }
-        // Only a full read of the folder is cached; a partial read stopped by a limit would hand
-        // later callers a truncated list.
-        bool complete = table.EndOfTable;
-        Marshal.ReleaseComObject(table);
+        finally
+        {
+            // The table is released on every path, also when a cancellation or an automation error
+            // ends the read.
+            Marshal.ReleaseComObject(table);
+        }
 
         if (complete)
         {
@@ -225,6 +234,8 @@ public sealed class OutlookMailSource : IMailSource, IDisposable
         // move runs under this source's lock, so the two locks are never held together.
         object folder = await other.Run(() => other.ResolveFolder(targetFolder), ct);
         await Run(() => { MoveItem(mail, folder); return true; }, ct);
+        // The mail now lies in the other mailbox, so that source's cached list is dropped as well.
+        await other.Run(() => other._cache = null, CancellationToken.None);
     }
 
     private void MoveItem(MailItem mail, object target)
