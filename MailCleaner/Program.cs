@@ -148,7 +148,7 @@ internal class Program
         // ignored.
         if (outlook != null)
         {
-            account = MailAccount.Create(AccountKind.Outlook, outlook, null, null);
+            account = MailAccount.Create(AccountKind.Outlook, outlook);
         }
         else
         {
@@ -156,7 +156,7 @@ internal class Program
             if (graph != null)
             {
                 account = MailAccount.Create(AccountKind.Graph, graph,
-                    null, options.Get("--login"));
+                    loginUser: options.Get("--login"));
             }
             else
             {
@@ -228,7 +228,7 @@ internal class Program
                 // than raising an error.
                 var target = rule.TargetAccountId != null
                     ? settings.FindAccount(rule.TargetAccountId) : null;
-                var preview = await runner.PreviewAsync(rule, account, (IProgress<int>)null, ct, target);
+                var preview = await runner.PreviewAsync(rule, account, null, ct, target);
                 previews.Add(preview);
 
                 Console.WriteLine($"   {preview.Count} Mails betroffen");
