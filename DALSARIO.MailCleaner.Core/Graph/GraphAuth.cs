@@ -23,7 +23,7 @@ public sealed class GraphAuth
         if (string.IsNullOrWhiteSpace(settings.ClientId))
             throw new MailSourceException(
                 "Für M365-Konten fehlt die Anwendungs-ID der App-Registrierung " +
-                "(Einstellungen → Graph). Anleitung im README.", null);
+                "(Einstellungen → Graph). Anleitung im README.");
 
         // An empty tenant falls back to "organizations", which accepts only work or school
         // accounts.
@@ -88,7 +88,7 @@ public sealed class GraphAuth
 
             // SelectAccount shows the account picker even when the hint matches, so the user can
             // choose a different cached login.
-            var builder = _app.AcquireTokenInteractive(GraphAuth.Scopes)
+            var builder = _app.AcquireTokenInteractive(Scopes)
                 .WithLoginHint(loginUser)
                 .WithPrompt(Prompt.SelectAccount)
                 .WithUseEmbeddedWebView(false);
@@ -100,7 +100,7 @@ public sealed class GraphAuth
             if (!string.Equals(result.Account.Username, loginUser, StringComparison.OrdinalIgnoreCase))
                 throw new MailSourceException(
                     $"Angemeldet als {result.Account.Username}, erwartet {loginUser}. " +
-                    "Beim Konto „Anmelden als“ anpassen.", null);
+                    "Beim Konto „Anmelden als“ anpassen.");
             return result.AccessToken;
         }
         catch (MsalException e)

@@ -74,7 +74,7 @@ public sealed class GraphMailSource : IMailSource
         return result;
     }
 
-    /// <summary>$orderby und $filter auf receivedDateTime sind in Graph zusammen zulässig – das Datum braucht den Index bei der Sortierung erste Wahl.</summary>
+    /// <summary>$orderby und $filter auf receivedDateTime sind in Graph zusammen zulässig, wenn das gefilterte Datum in der Sortierung an erster Stelle steht.</summary>
     internal string BuildMessagesUrl(string folderId, DateTimeOffset? receivedBefore, int? max)
     {
         // Requests no more than max per page, e.g. max 40 gives $top=40, max 1000 gives $top=250.
@@ -106,7 +106,7 @@ public sealed class GraphMailSource : IMailSource
     public async Task<IReadOnlyList<string>> GetFolderPathsAsync(CancellationToken ct)
     {
         var result = new List<string>();
-        await WalkAsync(Base + "/mailFolders?$top=250&$select=id,displayName,childFolderCount", "", 0, result, ct);
+        await WalkAsync(Base + $"/mailFolders?$top={PageSize}&$select=id,displayName,childFolderCount", "", 0, result, ct);
         return result;
     }
 
@@ -126,7 +126,7 @@ public sealed class GraphMailSource : IMailSource
                 // by the walk.
                 if (f.ChildFolderCount > 0 && depth < 4)
                     await WalkAsync(Base + "/mailFolders/" + f.Id +
-                        "/childFolders?$top=250&$select=id,displayName,childFolderCount",
+                        $"/childFolders?$top={PageSize}&$select=id,displayName,childFolderCount",
                         path, depth + 1, result, ct);
             }
             url = page.NextLink;
@@ -140,7 +140,7 @@ public sealed class GraphMailSource : IMailSource
     internal async Task<string> ResolveFolderAsync(string path, CancellationToken ct)
     {
         var parts = FolderNames.Split(path);
-        if (parts.Length == 0) throw new MailSourceException("Ordner fehlt.", null);
+        if (parts.Length == 0) throw new MailSourceException("Ordner fehlt.");
         // Normalizes the key so that differently written paths share one cache entry.
         var key = string.Join('/', parts);
         if (_folderIds.TryGetValue(key, out var cached)) return cached;
@@ -172,7 +172,7 @@ public sealed class GraphMailSource : IMailSource
 
     private async Task<string> FindChildAsync(string listUrl, string name, string fullPath, CancellationToken ct)
     {
-        var url = listUrl + "?$top=250&$select=id,displayName";
+        var url = listUrl + $"?$top={PageSize}&$select=id,displayName";
         while (url != null)
         {
             var page = await GetAsync<Page<GraphFolder>>(url, ct);
@@ -182,7 +182,7 @@ public sealed class GraphMailSource : IMailSource
             url = page.NextLink;
         }
         // This only looks a folder up; it does not create one.
-        throw new MailSourceException($"Ordner „{fullPath}“ in {_mailbox} nicht gefunden.", null);
+        throw new MailSourceException($"Ordner „{fullPath}“ in {_mailbox} nicht gefunden.");
     }
 
     // ---- Schreiben -----------------------------------------------------------
@@ -203,7 +203,7 @@ public sealed class GraphMailSource : IMailSource
     public Task MoveToMailboxAsync(MailItem mail, IMailSource target, string targetFolder, CancellationToken ct) =>
         throw new MailSourceException(
             "Microsoft Graph kann nicht in ein anderes Postfach verschieben. " +
-            "Beide Postfächer über Outlook übernehmen.", null);
+            "Beide Postfächer über Outlook übernehmen.");
 
     private async Task MoveToIdAsync(MailItem mail, string destinationId, CancellationToken ct)
     {
@@ -222,7 +222,7 @@ public sealed class GraphMailSource : IMailSource
     {
         using var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, url), ct);
         return await response.Content.ReadFromJsonAsync<T>(JsonOptions, ct)
-            ?? throw new MailSourceException("Leere Antwort von Microsoft Graph.", null);
+            ?? throw new MailSourceException("Leere Antwort von Microsoft Graph.");
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public sealed class GraphMailSource : IMailSource
             // The error body is read before disposing so its message can go into the exception.
             var body = await response.Content.ReadAsStringAsync(ct);
             response.Dispose();
-            throw new MailSourceException(DescribeError(response.StatusCode, body), null);
+            throw new MailSourceException(DescribeError(response.StatusCode, body));
         }
     }
 
