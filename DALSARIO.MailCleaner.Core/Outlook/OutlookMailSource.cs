@@ -14,7 +14,7 @@ public sealed class OutlookMailSource : IMailSource, IDisposable
     // Ordnertypen nach Outlook
     private const int OlFolderDeletedItems = 3;
     private const int OlFolderSentMail = 5;
-    private const int OlFolderInbox = 6;
+    internal const int OlFolderInbox = 6;
     private const int OlFolderJunk = 23;
 
     private const int OlNotExchange = 3;
@@ -153,14 +153,13 @@ public sealed class OutlookMailSource : IMailSource, IDisposable
                 // Fetches up to 500 rows per call, so a limit can stop the loop after the chunk that
                 // reaches it; the caller trims the list to the exact count.
                 object[,] rows = table.GetArray(chunk);
-                int n = rows.GetLowerBound(0);
                 int upper = rows.GetUpperBound(0);
                 int lower = rows.GetLowerBound(1);
-                for (int i = n; i <= upper; i++)
+                for (int i = rows.GetLowerBound(0); i <= upper; i++)
                 {
                     // Rows without a received time are skipped; a year past 4000 is how the mail
                     // client marks an empty date, so such rows are dropped too.
-                    if (rows[i, lower + 2] is not DateTime created || created.Year > 4000)
+                    if (rows[i, lower + 2] is not DateTime received || received.Year > 4000)
                     {
                         continue;
                     }
@@ -177,7 +176,7 @@ public sealed class OutlookMailSource : IMailSource, IDisposable
                         sender,
                         (rows[i, lower + 3] as string) ?? "",
                         (rows[i, lower + 1] as string) ?? "",
-                        new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Local)),
+                        new DateTimeOffset(DateTime.SpecifyKind(received, DateTimeKind.Local)),
                         rows[i, lower + 5] is bool unread && !unread));
                 }
                 progress?.Report(list.Count);

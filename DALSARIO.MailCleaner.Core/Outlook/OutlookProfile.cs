@@ -84,18 +84,18 @@ public static class OutlookProfile
             {
                 string name = (string)store.DisplayName;
                 if (!known.Add(name)) continue;          // z.B. das eigene Exchange-Postfach schon als Konto bekannt
-                int store_type;
+                int storeType;
                 // If the store type cannot be read it becomes -1, which is neither skipped nor
                 // labelled shared, so the store is shown as a data file.
-                try { store_type = (int)store.ExchangeStoreType; }
-                catch (COMException) { store_type = -1; }       // Store-Typ nicht lesbar
-                if (store_type == 2) continue;           // öffentliche Ordner auslassen
+                try { storeType = (int)store.ExchangeStoreType; }
+                catch (COMException) { storeType = -1; }       // Store-Typ nicht lesbar
+                if (storeType == 2) continue;           // öffentliche Ordner auslassen
                 var count = InboxCount(store);
                 // A store whose inbox cannot be read is left out entirely rather than shown with a
                 // count of -1.
                 if (count < 0) continue;                 // Inbox nicht lesbar
                 result.Add(new OutlookMailbox(
-                    name, name, false, store_type == 1 ? "freigegebenes Postfach" : "Datendatei/Postfach", count));
+                    name, name, false, storeType == 1 ? "freigegebenes Postfach" : "Datendatei/Postfach", count));
             }
         }
         catch (COMException ex)
@@ -112,7 +112,7 @@ public static class OutlookProfile
         try
         {
             dynamic s = store;
-            dynamic inbox = s.GetDefaultFolder(6);   // olFolderInbox
+            dynamic inbox = s.GetDefaultFolder(OutlookMailSource.OlFolderInbox);
             // Any COM failure here returns -1, so callers must treat negative counts as
             // unreadable.
             int c = (int)inbox.Items.Count;
